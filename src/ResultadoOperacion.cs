@@ -1,0 +1,6 @@
+using Microsoft.Playwright;
+
+namespace GarteTo;
+
+/// <summary>Resultado de una operación: indicador de éxito, mensaje y ruta opcional de la captura de pantalla.</summary>
+public sealed record ResultadoOperacion(bool Ok, string Mensaje, string? RutaCaptura);

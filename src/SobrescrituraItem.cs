@@ -1,0 +1,35 @@
+using System;
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.Text.Json;
+using System.Net.Http;
+using System.Net.Http.Json;
+using System.IO.Compression;
+using System.Security.Cryptography;
+using Microsoft.Playwright;
+using MySqlConnector;
+using Char = System.Char;
+using Exception = System.Exception;
+using Math = System.Math;
+using Process = System.Diagnostics.Process;
+using TimeSpan = System.TimeSpan;
+using Type = System.Type;
+
+namespace GarteTo
+{
+    /// <summary>
+    /// Item planificado para sobre-escritura (Paso B).
+    /// Encapsula coordenadas y parámetros del ingreso originalmente autorizado.
+    /// </summary>
+    public sealed record SobrescrituraItem(
+        ColaItem Item,           // Referencia al ítem de la cola
+        int IdSobre,             // idRemesaSobre que se reemplazará
+        string RepEsperado,      // representación del sobre original (para validación)
+        string FechaEsperada,    // fecha del sobre original (para validación)
+        string Motivo,           // texto original del motivo
+        string OrigenValor,      // "Eventual" o "Esperado"
+        DateTime? FValor,        // fecha valor original
+        DateTime FCaducidad,     // fecha de caducidad del ingreso autorizado
+        int EAutorizar           // 0 o 1
+    );
+}
