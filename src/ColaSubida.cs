@@ -12,7 +12,7 @@ public sealed class ColaSubida
         {
             Server = RobotConfig.DbHost,
             Port = RobotConfig.DbPort,
-            UserID = "robot_usuario",
+            UserID = "robot.usuario",
             Password = "<DB_PASSWORD>",
             Database = "intranet",
             AllowUserVariables = true,

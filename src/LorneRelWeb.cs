@@ -220,7 +220,7 @@ public sealed class LorneRelWeb : IAsyncDisposable
             string.IsNullOrWhiteSpace(credencial.Password))
         {
             var msgSinCred =
-                "Sin credenciales LorneRel (BD DodoM_lornerel_credenciales_usuario o " +
+                "Sin credenciales LorneRel (BD CalveTix_lornerel_credenciales_usuario o " +
                 RobotConfig.CredencialWebKey +
                 " en credentials.local.json). Guarde usuario/contraseña en NewDodo → Credenciales LorneRel… y reintente.";
             _log.Error(msgSinCred);

@@ -364,7 +364,7 @@ internal class Program
                 return 2;
             }
             // Exit 3 when the assisted login does not complete.
-            bool ok = await web.LoginAsistidoAsync(credsLogin, authLogin, soloAbrirLogin: true);
+            bool ok = await web.LoginAsistidoAsync(credsLogin, authLogin, navegarDeNuevo: true);
             if (ok)
             {
                 await web.CapturarAsync("login_completado");
@@ -613,7 +613,7 @@ internal class Program
                     log.Info("----- Rutina NDE100 masivo (Search sin filtros; no marcar filas azules) -----");
                     try
                     {
-                        var rutinaNde = await web.ActivarNde100MasivoPendientesAsync(soloDryRun: dryRun);
+                        var rutinaNde = await web.ActivarNde100MasivoPendientesAsync(dryRun: dryRun);
                         // Each run of the routine overwrites this flag, so it holds the result of
                         // the last identity that ran it, not of the first one.
                         ndeMasivoOk = rutinaNde.Ok;

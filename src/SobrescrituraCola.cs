@@ -59,7 +59,7 @@ SELECT s.id_sobre, s.rep_esperado, IFNULL(s.fecha_esperada,'') fecha_esperada,
        IFNULL(c.resultado,'') resultado, c.intentos,
        c.e_crear AS e_crea_cola, c.e_autorizar AS e_autoriza_cola
 FROM CalveTix_lornerel_sobrescritura s
-INNER JOIN CalveTix_lornerel_cola_subida c ON c.id_cola = s.id_cola
+INNER JOIN DodoM_lornerel_cola_subida c ON c.id_cola = s.id_cola
 WHERE s.estado = 'AUTORIZADA'
   AND c.estado = 'SOBRESCRIBIR' AND c.f_eliminar IS NULL
   AND s.f_caducidad > NOW()
@@ -107,7 +107,7 @@ LIMIT @max";
     /// encadenan a la sobrescritura son SOBRESCRIBIR). Cada reclamación cuenta como un intento.</summary>
     public async Task<bool> ReclamarAsync(int idCola)
     {
-        const string sql = @"UPDATE CalveTix_lornerel_cola_subida
+        const string sql = @"UPDATE DodoM_lornerel_cola_subida
 SET estado='EN_PROCESO', intentos=intentos+1
 WHERE id_cola=@id AND estado='SOBRESCRIBIR' AND f_eliminar IS NULL";
         await using var conn = new MySqlConnection(_connectionString);
@@ -165,7 +165,7 @@ WHERE estado='AUTORIZADA' AND f_caducidad <= NOW()", conn))
         {
             var n = await cmd.ExecuteNonQueryAsync();
             await using var cmd2 = new MySqlCommand(
-                @"UPDATE CalveTix_lornerel_cola_subida c
+                @"UPDATE DodoM_lornerel_cola_subida c
 LEFT JOIN CalveTix_lornerel_sobrescritura s
   ON s.id_cola = c.id_cola AND s.estado = 'AUTORIZADA' AND s.f_caducidad > NOW()
 SET c.estado='ERROR',
@@ -185,7 +185,7 @@ WHERE c.estado='SOBRESCRIBIR' AND c.f_eliminar IS NULL AND s.id_sobre IS NULL", 
         await conn.OpenAsync();
         await using var cmd = new MySqlCommand(
             @"SELECT COUNT(*) FROM CalveTix_lornerel_sobrescritura s
-INNER JOIN CalveTix_lornerel_cola_subida c ON c.id_cola = s.id_cola
+INNER JOIN DodoM_lornerel_cola_subida c ON c.id_cola = s.id_cola
 WHERE s.estado='AUTORIZADA' AND s.f_caducidad > NOW()
   AND c.estado='SOBRESCRIBIR' AND c.f_eliminar IS NULL", conn);
         // COUNT(*) always returns a row, so the fallback to 0 only guards against a null scalar.
