@@ -9,7 +9,7 @@ using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Text.Json;
 
-var json = new JsonSerializerOptions { PropertyNameCaseInsensitive = true, WriteIndented = true };
+var json = new JsonSerializerOptions { PropertyNameCaseInsensitive = true, PropertyNamingPolicy = JsonNamingPolicy.CamelCase, WriteIndented = true };
 var datos = JsonSerializer.Deserialize<Datos>(File.ReadAllText(args[0]), json)!;
 int puerto = 8443;
 for (int i = 1; i < args.Length - 1; i++)
