@@ -1492,12 +1492,12 @@ public sealed class LorneRelWeb : IAsyncDisposable
     /// </summary>
     private static string GridInfijo(string tab) => tab == "ORIF" ? "Orif" : tab;
 
-    /// <summary>Extrae "ctlNNN" de un id de la forma "..._ctlNNN_lbl...".</summary>
+    /// <summary>Extrae "ctlNNN" de un id de la forma "..._ctlNNN_lbl..." o "..._ctlNNN_chk...".</summary>
     private static string? ExtraerCtl(string id)
     {
-        // Takes only the first _ctlNNN_ followed by _lbl. A label id without that pattern gives
-        // null and the row is skipped.
-        var m = Regex.Match(id, @"_(ctl\d+)_lbl");
+        // Takes only the first _ctlNNN_ followed by _lbl or _chk (the batch panel's checkboxes). An
+        // id without that pattern gives null and the row is skipped.
+        var m = Regex.Match(id, @"_(ctl\d+)_(?:lbl|chk)");
         return m.Success ? m.Groups[1].Value : null;
     }
 

@@ -109,18 +109,22 @@ public static class Entorno
         var salida = p.StandardOutput.ReadToEndAsync();
         var errores = p.StandardError.ReadToEndAsync();
         string? aprobado = null;
-        var mfa = Ruta(dir, "estado", "mfa_estado.json");
         while (!p.WaitForExit(500))
-        {
-            if (portal == null || !File.Exists(mfa)) continue;
-            try
-            {
-                var numero = JsonDocument.Parse(File.ReadAllText(mfa)).RootElement.GetProperty("numero").GetString() ?? "";
-                if (Regex.IsMatch(numero, @"^\d+$") && numero != aprobado) { portal.Aprobar(numero); aprobado = numero; }
-            }
-            catch (Exception) { /* fichero a medio escribir o sin número */ }
-        }
+            if (portal != null) aprobado = AprobarMfa(dir, portal, aprobado);
         return new Salida(p.ExitCode, salida.Result + errores.Result);
+    }
+
+    /// <summary>El «móvil»: si mfa_estado.json publica un número nuevo, lo aprueba en el Authenticator del stand-in.</summary>
+    public static string? AprobarMfa(string dir, Portal portal, string? aprobado)
+    {
+        var mfa = Ruta(dir, "estado", "mfa_estado.json");
+        try
+        {
+            var numero = JsonDocument.Parse(File.ReadAllText(mfa)).RootElement.GetProperty("numero").GetString() ?? "";
+            if (Regex.IsMatch(numero, @"^\d+$") && numero != aprobado) { portal.Aprobar(numero); return numero; }
+        }
+        catch (Exception) { /* sin fichero, a medio escribir o sin número */ }
+        return aprobado;
     }
 
     public static int PuertoLibre()
