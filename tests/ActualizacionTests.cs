@@ -41,7 +41,6 @@ public class ActualizacionTests : IDisposable
             Directory.CreateDirectory(Path.GetDirectoryName(copia)!);
             File.Copy(f, copia);
         }
-        File.SetUnixFileMode(Path.Combine(destino, "GarteTo"), File.GetUnixFileMode(Robot));
         return Path.Combine(destino, "GarteTo");
     }
 

@@ -47,7 +47,7 @@ app.Run(async ctx =>
     }
     await r.ExecuteAsync(ctx);
 });
-Console.WriteLine($"LorneRel stand-in en https://127.0.0.1:{puerto} ({datos.Proyecto})");
+app.Lifetime.ApplicationStarted.Register(() => Console.WriteLine($"LorneRel stand-in en https://127.0.0.1:{puerto} ({datos.Proyecto})"));
 app.Run();
 
 // ------------------------------------------------------------------ stand-in: estado y Authenticator
