@@ -272,8 +272,11 @@ List<Union> WeldsDeTab(string iso, string tab) =>
     datos.Welds.Where(w => string.Equals(w.Iso, iso, StringComparison.OrdinalIgnoreCase)
                            && w.Ends.Contains(tab == "Orif" ? "ORIF" : tab, StringComparer.OrdinalIgnoreCase)).ToList();
 
-List<(Union W, string Ctl)> FilasProgress(string iso, string tab, int pagina) =>
-    WeldsDeTab(iso, tab).Skip((pagina - 1) * 10).Take(10).Select((w, i) => (w, Ctl(i))).ToList();
+List<(Union W, string Ctl)> FilasProgress(string iso, string tab, int pagina) => FilasDePagina(WeldsDeTab(iso, tab), pagina);
+
+// Grids de 10 filas por página; cada fila con su token ctl02, ctl03, … como un GridView.
+static List<(Union W, string Ctl)> FilasDePagina(List<Union> welds, int pagina) =>
+    welds.Skip((pagina - 1) * 10).Take(10).Select((w, i) => (w, Ctl(i))).ToList();
 
 // Rep y Date solo se habilitan si la weld está seleccionada en un batch guardado de ese END.
 bool EditableProgress(Union w, string tab) =>
@@ -298,7 +301,7 @@ string Nde100(Func<string, string>? form)
     string prefijo = "ctl00_cphBody_cusGrdvNDE100_";
     if (evento == "ctl00$cphBody$lbtSaveNDE100")
     {
-        foreach (var (w, ctl) in welds.Skip((pagina - 1) * 10).Take(10).Select((w, i) => (w, Ctl(i))))
+        foreach (var (w, ctl) in FilasDePagina(welds, pagina))
             if (form!(prefijo + ctl + "_chkSelected") == "on") w.Nde100 = true;
         mensaje = "Saved Successfully";
     }
@@ -317,7 +320,7 @@ string Nde100(Func<string, string>? form)
     {
         sb.Append($"<table id=\"ctl00_cphBody_cusGrdvNDE100\"><tr><th>Sel</th><th>ISO</th><th>Spool No</th><th>W.No</th>" +
                   $"<th><input type=\"image\" id=\"{prefijo}ctl01_ibtNext\" name=\"ctl00$cphBody$cusGrdvNDE100$ctl01$ibtNext\" alt=\"Next\" style=\"width:16px;height:16px\"{(pagina >= total ? " disabled" : "")}> Page {pagina} of {total}</th></tr>");
-        foreach (var (w, ctl) in welds.Skip((pagina - 1) * 10).Take(10).Select((w, i) => (w, Ctl(i))))
+        foreach (var (w, ctl) in FilasDePagina(welds, pagina))
             sb.Append($"<tr{(w.Nde100 ? " style=\"background-color:#5275ad\"" : "")}><td><input type=\"checkbox\" id=\"{prefijo}{ctl}_chkSelected\" name=\"{prefijo}{ctl}_chkSelected\"{(w.Nde100 ? " checked" : "")}></td>" +
                       $"<td><span id=\"{prefijo}{ctl}_lblISO\">{E(w.Iso)}</span></td><td><span id=\"{prefijo}{ctl}_lblSpoolNo\">{E(w.Spool)}</span></td><td><span id=\"{prefijo}{ctl}_lblWeldNo\">{E(w.Weld)}</span></td><td></td></tr>");
         sb.Append("</table>");
