@@ -17,6 +17,8 @@ public static class SmokeOffline
 
     public static async Task<int> EjecutarAsync(RobotLogger log, string dirFixtures)
     {
+        // new Uri() only takes a rooted path, so a relative folder is made full first.
+        dirFixtures = Path.GetFullPath(dirFixtures);
         var fallos = 0;
 
         // Runs one check and counts it as failed either when it returns false or when it throws,

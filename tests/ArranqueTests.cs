@@ -50,7 +50,8 @@ public class ArranqueTests
     {
         var dir = NuevaCarpeta();
         var fixtures = Path.Combine(Repo, "simulacion");
-        var ok = Ejecutar(dir, null, "--smoke", fixtures);
+        // Carpeta relativa a la del robot, como en `bash stubs/garteto.sh --smoke ../simulacion`.
+        var ok = Ejecutar(dir, null, "--smoke", Path.GetRelativePath(dir, fixtures));
         Assert.Equal(0, ok.Codigo);
         Assert.DoesNotContain("[SMOKE FALLO]", ok.Texto);
         Assert.Contains("SMOKE OFFLINE: todos los selectores validados contra los HTML reales.", ok.Texto);
@@ -58,7 +59,7 @@ public class ArranqueTests
         var incompleta = Directory.CreateDirectory(Path.Combine(dir, "sim")).FullName;
         foreach (var f in Directory.GetFiles(fixtures).Where(f => !f.EndsWith("BatchStatus_3.html")))
             File.Copy(f, Path.Combine(incompleta, Path.GetFileName(f)));
-        var ko = Ejecutar(dir, null, "--smoke", incompleta);
+        var ko = Ejecutar(dir, null, "--smoke", "sim");
         Assert.Equal(1, ko.Codigo);
         Assert.Contains("[SMOKE FALLO] no existe el fixture", ko.Texto);
         Assert.Contains("PSM_PRFB_07_BatchStatus_3.html", ko.Texto);

@@ -20,7 +20,7 @@ static Display *pantalla(void) {
     return dpy;
 }
 
-/* Clientes de primer nivel: hijos de la raíz y, bajo el gestor de ventanas, sus hijos con WM_STATE. */
+/* Ventanas de primer nivel: solo los hijos directos de la raíz. */
 int EnumWindows(EnumWindowsProc proc, void *lparam) {
     Display *d = pantalla();
     if (!d) return 0;
