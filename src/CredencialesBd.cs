@@ -7,11 +7,6 @@ namespace GarteTo;
 
 public static class CredencialesBd
 {
-    /// <summary>
-    /// Used only when the JSON settings file gives no key; the derived key then depends on the
-    /// Windows user and machine, so data encrypted elsewhere will not decrypt here.
-    /// </summary>
-    private const string SemillaFallback = "JalnoVio|lornerel-cred-v1";
     public const string ClaveCryptoJson = "lornerel.crypto";
 
     public static async Task<CredencialWeb?> LeerPorEmpleadoAsync(int codEmpleado)
@@ -54,8 +49,8 @@ WHERE cod_empleado=@c LIMIT 1", conn);
         if (string.IsNullOrWhiteSpace(user) || string.IsNullOrWhiteSpace(encB64))
             return null;
 
-        // Any decryption failure, such as bad Base64, padding or a wrong key, yields null, the
-        // same as a missing credential.
+        // Any decryption failure, such as bad Base64, padding or a wrong or missing key, yields
+        // null, the same as a missing credential.
         try
         {
             var pass = DescifrarPassword(encB64);
@@ -128,13 +123,14 @@ WHERE activo=1 AND auto_autorizar_15min=1", conn);
     }
 
     /// <summary>
-    /// SHA-256 always gives 32 bytes, so any phrase length becomes a valid AES-256 key.
+    /// SHA-256 always gives 32 bytes, so any phrase length becomes a valid AES-256 key. Without a
+    /// key in the JSON settings file nothing can be decrypted.
     /// </summary>
     private static byte[] ClaveAes()
     {
         var frase = LeerFraseCryptoJson();
         if (string.IsNullOrWhiteSpace(frase))
-            frase = $"{Environment.UserName}|{Environment.MachineName}|{SemillaFallback}";
+            throw new InvalidDataException($"sin clave {ClaveCryptoJson} en credentials.local.json");
         return SHA256.HashData(Encoding.UTF8.GetBytes(frase));
     }
 

@@ -383,6 +383,10 @@ namespace GarteTo
             // individual, no se vuelven a reclamar.
             var reclamados = new HashSet<int>();
 
+            // Items de la página en curso que ya salieron de pendientes sin quedar resueltos ni
+            // apartados: si la pasada aborta, vuelven a pendientes para el camino individual.
+            var enCurso = new List<ColaItem>();
+
             // Un fallo inesperado a mitad aborta la pasada, no la tanda: los pendientes siguen por
             // el camino individual.
             try
@@ -396,6 +400,7 @@ namespace GarteTo
                 int totalPaginas = Math.Max(await _web.TotalPaginasProgressAsync(tab), 1);
                 for (int pagina = 1; pagina <= totalPaginas && pendientes.Count > 0; pagina++)
                 {
+                    enCurso.Clear();
                     // Si la pantalla perdió el contexto de la isométrica, se reabre antes de
                     // rellenar nada: escribir contra un grid que no es el pedido es inaceptable.
                     if (!await _web.PantallaProgressListaAsync(tab, iso))
@@ -436,12 +441,17 @@ namespace GarteTo
                     var escritas = new List<(ColaItem Item, LorneRelWeb.FilaGrid FilaAntes)>();
                     foreach (var (fila, item) in objetivos)
                     {
-                        // The item is removed from pendientes before preparation. Whatever the
-                        // outcome, it is not matched again on a later page and is not re-queued by
-                        // the pendientes loop after the pass.
+                        // The item is removed from pendientes before preparation, so it is not
+                        // matched again on a later page. It is re-queued by the pendientes loop
+                        // after the pass only if the pass aborts before its outcome is settled.
                         pendientes.Remove(item.CodUnion.Trim());
+                        enCurso.Add(item);
 
                         PreparacionFila preparacion = await PrepararFilaAsync(item, tab, fila, reclamados);
+                        if (preparacion != PreparacionFila.Escrita)
+                        {
+                            enCurso.Remove(item);
+                        }
                         switch (preparacion)
                         {
                             case PreparacionFila.Escrita:
@@ -486,11 +496,15 @@ namespace GarteTo
                         continue;
                     }
 
-                    await ConfirmarEscriturasAsync(tab, escritas, guardado);
+                    await ConfirmarEscriturasAsync(tab, escritas, guardado, enCurso);
                 }
             }
             catch (Exception ex)
             {
+                foreach (ColaItem item in enCurso)
+                {
+                    pendientes[item.CodUnion.Trim()] = item;
+                }
                 _log.Error($"Pantalla {iso}/{tab}: excepción en la pasada: {ex.Message}. " +
                     $"Los {pendientes.Count} ítem(s) sin resolver siguen por el camino individual.");
             }
@@ -498,8 +512,8 @@ namespace GarteTo
             // Lo que no encontró su fila en el grid entra por el camino individual de siempre.
             foreach (ColaItem item in pendientes.Values)
             {
-                // An item claimed before the exception but never removed from pendientes is passed
-                // as already claimed, so its own claim does not fail.
+                // An item claimed before the exception that is still in pendientes, or was put back
+                // there by the catch, is passed as already claimed, so its own claim does not fail.
                 individuales.Add((item, reclamados.Contains(item.IdCola)));
             }
 
@@ -610,10 +624,11 @@ namespace GarteTo
         /// Confirmación de efecto de las filas guardadas en el mismo Save de página: se relee la
         /// página y cada fila escrita queda OK si su Rep es el informe de la cola, o en error si no.
         /// Si la relectura falla o la fila no se encuentra, el item queda OK según el acuse del Save,
-        /// indicándolo en el mensaje.
+        /// indicándolo en el mensaje. Cada item cerrado sale de <paramref name="enCurso"/>.
         /// </summary>
         private async Task ConfirmarEscriturasAsync(
-            string tab, List<(ColaItem Item, LorneRelWeb.FilaGrid FilaAntes)> escritas, ResultadoOperacion guardado)
+            string tab, List<(ColaItem Item, LorneRelWeb.FilaGrid FilaAntes)> escritas, ResultadoOperacion guardado,
+            List<ColaItem> enCurso)
         {
             List<LorneRelWeb.FilaGrid> filasAhora;
             try
@@ -637,6 +652,7 @@ namespace GarteTo
                     await FinalizarAsync(item, ok: true,
                         $"subido OK ({guardado.Mensaje}; Save de página con {escritas.Count} fila(s), sin relectura)",
                         guardado.RutaCaptura);
+                    enCurso.Remove(item);
                     continue;
                 }
                 var estadoAhora = await _web.LeerFilaAsync(tab, ahora.Ctl);
@@ -655,6 +671,7 @@ namespace GarteTo
                         $"fecha='{estadoAhora.FechaActual}'): se reintentará al reautorizar",
                         guardado.RutaCaptura);
                 }
+                enCurso.Remove(item);
             }
         }
 

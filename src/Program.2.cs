@@ -571,6 +571,10 @@ internal class Program
 
                 log.Info($"Sesión OK identidad {authId}: mismo Chromium (headless={web.EsHeadless}) " +
                          $"para los {items.Count} item(s).");
+
+                // Both the NDE100 routine and the queue assume the page is already inside the
+                // project; a failure to enter it is handled below like any other browser failure.
+                await web.AsegurarDentroDelProyectoAsync();
             }
             catch (Exception exNav)
             {
@@ -593,9 +597,6 @@ internal class Program
 
             if (!listoParaCola)
                 continue;
-
-            // Both the NDE100 routine and the queue assume the page is already inside the project.
-            await web.AsegurarDentroDelProyectoAsync();
 
             // --- El bloqueo solo tiene sentido con ventana: en headless (o con --sin-escudo)
             // el escudo se crea sin activar.

@@ -156,8 +156,9 @@ WHERE id_sobre=@id AND estado='AUTORIZADA'";
         await using var conn = new MySqlConnection(_connectionString);
         await conn.OpenAsync();
         // The authorization rows are expired first, so the next statement already treats them as
-        // missing. The queue rows are then moved to ERROR, or they would stay in SOBRESCRIBIR with
-        // nothing that ever picks them up again.
+        // missing. The queue rows whose latest authorization has expired are then moved to ERROR,
+        // or they would stay in SOBRESCRIBIR with nothing that ever picks them up again. A row
+        // still waiting for its authorization stays in SOBRESCRIBIR.
         await using (var cmd = new MySqlCommand(
             @"UPDATE CalveTix_lornerel_sobrescritura
 SET estado='CADUCADA', resultado='Autorización fuera de plazo: no se ejecutó a tiempo'
@@ -170,7 +171,9 @@ LEFT JOIN CalveTix_lornerel_sobrescritura s
   ON s.id_cola = c.id_cola AND s.estado = 'AUTORIZADA' AND s.f_caducidad > NOW()
 SET c.estado='ERROR',
     c.resultado_subida='Sobrescritura autorizada caducada sin ejecutarse: hay que volver a autorizarla'
-WHERE c.estado='SOBRESCRIBIR' AND c.f_eliminar IS NULL AND s.id_sobre IS NULL", conn);
+WHERE c.estado='SOBRESCRIBIR' AND c.f_eliminar IS NULL AND s.id_sobre IS NULL
+  AND (SELECT x.estado FROM CalveTix_lornerel_sobrescritura x WHERE x.id_cola = c.id_cola
+       ORDER BY x.id_sobre DESC LIMIT 1) = 'CADUCADA'", conn);
             await cmd2.ExecuteNonQueryAsync();
             // Only the expired authorizations are counted. The queue rows moved to ERROR are not
             // part of the return value.

@@ -159,9 +159,9 @@ public sealed class Portal : IDisposable
     }
 
     /// <summary>Datos del portal: el usuario de credentials.local.json y las welds dadas.</summary>
-    public static object Datos(IEnumerable<object> welds, IEnumerable<object>? batches = null) => new
+    public static object Datos(IEnumerable<object> welds, IEnumerable<object>? batches = null, string proyecto = "VO20R") => new
     {
-        proyecto = "VO20R", clave = "PR00",
+        proyecto, clave = "PR00",
         usuarios = new[] { new { email = "robot@solvirel.example", password = "Clave-1", nombre = "Robot Solvirel" } },
         welds, batches = batches ?? Array.Empty<object>(),
     };

@@ -108,6 +108,23 @@ public class PortalTests
     }
 
     [Fact]
+    public void Subida_sin_el_proyecto_en_la_lista_cuenta_errores_y_cierra_con_resumen()
+    {
+        var dir = NuevaCarpeta();
+        CredencialesBd(7);
+        using var portal = new Portal(Portal.Datos(new[] { Portal.Weld("009") }, proyecto: "VO21X"));
+        int fila = Fila("009", autorizar: 7);
+
+        var r = Ejecutar(dir, portal, "--skip-nde100");
+
+        Assert.Equal(1, r.Codigo);
+        Assert.Contains("Navegador identidad 7: «List of Projects» sin fila para 'VO20R'", r.Texto);
+        Assert.Contains("ERRORES: 1", r.Texto);
+        Assert.Contains("\"resultado\": \"errores\"", File.ReadAllText(Ruta(dir, "estado", "ultimo_arranque.json")));
+        Assert.Equal("AUTORIZADO", EstadoFila(fila));
+    }
+
+    [Fact]
     public void Dry_run_tandas_una_tanda_y_asunto()
     {
         var dir = NuevaCarpeta();
@@ -185,6 +202,7 @@ public class PortalTests
         int varios = Sobre("016", "RT-1/RT-2", "NOW() + INTERVAL 1 DAY");
         int rechazo = Sobre("020", "RT-0020", "NOW() + INTERVAL 1 DAY");
         int caducada = Sobre("030", "RT-0030", "NOW() - INTERVAL 1 MINUTE");
+        int esperando = Fila("031", estado: "SOBRESCRIBIR", informe: "RT-OLD");
         string EstadoSobre(int cola) => (string)Valor("SELECT estado FROM CalveTix_lornerel_sobrescritura WHERE id_cola=@c", ("@c", cola))!;
 
         var r = Ejecutar(dir, portal, "--sobrescribir", "--skip-nde100");
@@ -203,5 +221,6 @@ public class PortalTests
         }
         Assert.Equal(("CADUCADA", "ERROR"), (EstadoSobre(caducada), EstadoFila(caducada)));
         Assert.Equal("RT-0030", portal.Progreso("030").Rep);
+        Assert.Equal("SOBRESCRIBIR", EstadoFila(esperando));
     }
 }
