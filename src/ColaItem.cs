@@ -1,9 +1,3 @@
-using Microsoft.Playwright;
-using MySqlConnector;
-using System;
-using System.Net.Http;
-using System.Text.Json;
-
 namespace GarteTo
 {
     /// <summary>

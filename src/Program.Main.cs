@@ -1,4 +1,3 @@
-using System.Runtime.ExceptionServices;
 using GarteTo;
 
 internal class Program

@@ -1,5 +1,3 @@
-using Microsoft.Playwright;
-
 namespace GarteTo;
 
 /// <summary>Resultado de una operación: indicador de éxito, mensaje y ruta opcional de la captura de pantalla.</summary>

@@ -1,20 +1,3 @@
-using System;
-using System.Collections.Concurrent;
-using System.Diagnostics;
-using System.Text.Json;
-using System.Net.Http;
-using System.Net.Http.Json;
-using System.IO.Compression;
-using System.Security.Cryptography;
-using Microsoft.Playwright;
-using MySqlConnector;
-using Char = System.Char;
-using Exception = System.Exception;
-using Math = System.Math;
-using Process = System.Diagnostics.Process;
-using TimeSpan = System.TimeSpan;
-using Type = System.Type;
-
 namespace GarteTo
 {
     /// <summary>
