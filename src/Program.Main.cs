@@ -88,7 +88,7 @@ internal class Program
         }
 
         // --- El resto arranca logger y auto-update.
-        string model = smoke ? "smoke"
+        string modo = smoke ? "smoke"
             : login ? "login"
             : estado ? "estado"
             : dryRun ? "dryrun"
@@ -97,7 +97,7 @@ internal class Program
             : "run";
         // The log name follows this precedence: smoke, login, estado, dryrun, auto15, update, then
         // run. Overwrite and test-escudo runs log as run.
-        using var log = new RobotLogger(model);
+        using var log = new RobotLogger(modo);
 
         log.Info($"GarteTo · log: {log.RutaFichero}");
         log.Info($"Versión local: {RobotUpdater.LeerVersionLocal()}");
@@ -137,12 +137,12 @@ internal class Program
         // --- Modo smoke: simulación offline sobre la carpeta indicada (o la de por defecto).
         if (smoke)
         {
-            string rutaTr = "C:\\Solvirel_dodom\\lornerel_simulacion";
+            string dirFixtures = SmokeOffline.DirFixturesPorDefecto;
             int j = Array.FindIndex(args, a => string.Equals(a, "--smoke", StringComparison.OrdinalIgnoreCase));
             // The folder argument is taken only when it directly follows --smoke and does not look
             // like another option.
-            if (j >= 0 && j + 1 < args.Length && !args[j + 1].StartsWith("--")) rutaTr = args[j + 1];
-            return await SmokeOffline.EjecutarAsync(log, rutaTr);
+            if (j >= 0 && j + 1 < args.Length && !args[j + 1].StartsWith("--")) dirFixtures = args[j + 1];
+            return await SmokeOffline.EjecutarAsync(log, dirFixtures);
         }
 
         // --- Modo test-escudo: abre una página local en un Chromium visible, bloquea la
@@ -150,7 +150,7 @@ internal class Program
         if (testEscudo)
         {
             string pagina = Path.Combine(Path.GetTempPath(), "lornerel_test_escudo.html");
-            System.IO.File.WriteAllText(pagina,
+            File.WriteAllText(pagina,
                 "<html><head><meta charset='utf-8'><title>Prueba escudo</title></head>" +
                 "<body style='font:16px Segoe UI;padding:24px'>" +
                 "<h2>Prueba del escudo de interacción</h2>" +
@@ -233,7 +233,7 @@ internal class Program
             int authEstado = cicloUsuario ?? 0;
             log.Info("=============== SESIÓN WEB LORNEREL ===============");
             await using var web = new LorneRelWeb(log);
-            try { await InicializarConReinstallAsync(web, headless: true, authEstado > 0 ? authEstado : (int?)null, log); }
+            try { await InicializarConReinstallAsync(web, headless: true, authEstado > 0 ? authEstado : null, log); }
             catch (Exception exNav)
             {
                 if (EsErrorFaltaChromium(exNav))
@@ -266,8 +266,8 @@ internal class Program
             return 5;
         }
 
-        var cola2 = new ColaSubida();
-        var soportados2 = RobotConfig.EndATab.Keys.ToArray();
+        var colaSubida = new ColaSubida();
+        var codEndsSoportados = RobotConfig.EndATab.Keys.ToArray();
 
         // Filas AUTORIZADAS de una identidad de subida (0 = filas sin identidad asignada).
         async Task<List<ColaItem>> LeerAutorizadosUnaIdentidadAsync(int authId)
@@ -276,8 +276,8 @@ internal class Program
             // a real identity, the result is filtered again by AuthUploadId. For 0, the query has
             // no identity filter, so unassigned rows are kept and cut back to --max.
             List<ColaItem> leidos = authId > 0
-                ? await cola2.LeerAutorizadosAsync(max, soportados2, authId, soloAsunto)
-                : await cola2.LeerAutorizadosAsync(max, soportados2, null, soloAsunto);
+                ? await colaSubida.LeerAutorizadosAsync(max, codEndsSoportados, authId, soloAsunto)
+                : await colaSubida.LeerAutorizadosAsync(max, codEndsSoportados, null, soloAsunto);
             return authId > 0
                 ? leidos.Where(i => (i.AuthUploadId ?? 0) == authId).ToList()
                 : leidos.Where(i => (i.AuthUploadId ?? 0) == 0).Take(max).ToList();
@@ -318,7 +318,7 @@ internal class Program
                 {
                     // A failure for any user aborts the whole run with exit 4, including the
                     // upload that would follow.
-                    int filas = await cola2.AutoAutorizarPendientesUsuarioAsync(u);
+                    int filas = await colaSubida.AutoAutorizarPendientesUsuarioAsync(u);
                     log.Info(
                         $"Auto-auth usuario {u}: {filas} PENDIENTE→AUTORIZADO (e_autorizar={u}, corte DATE(f_crear)>{corteFecha})");
                 }
@@ -349,7 +349,7 @@ internal class Program
                 log.Aviso("Sin credenciales BD ni lornerel.web: login 100% manual.");
 
             await using var web = new LorneRelWeb(log);
-            try { await InicializarConReinstallAsync(web, headless: false, authLogin > 0 ? authLogin : (int?)null, log); }
+            try { await InicializarConReinstallAsync(web, headless: false, authLogin > 0 ? authLogin : null, log); }
             catch (Exception exBrowsers)
             {
                 if (EsErrorFaltaChromium(exBrowsers))
@@ -392,7 +392,7 @@ internal class Program
                 if (vencidas > 0)
                     log.Aviso($"{vencidas} autorización(es) de sobrescritura caducadas sin ejecutarse: " +
                               "su fila vuelve a ERROR y hay que autorizarla de nuevo.");
-                itemsSobrescribir = await sobrescritura.LeerAutorizadasAsync(max, soportados2, soloAsunto);
+                itemsSobrescribir = await sobrescritura.LeerAutorizadasAsync(max, codEndsSoportados, soloAsunto);
                 if (itemsSobrescribir.Count == 0)
                 {
                     log.Aviso("0 sobrescrituras autorizadas en plazo. Autorícelas en NewDodo desde la cola de subida.");
@@ -419,7 +419,7 @@ internal class Program
             }
             else
             {
-                tandasAuth = await cola2.ListarIdentidadesUploadAutorizadasAsync(soportados2, soloAsunto);
+                tandasAuth = await colaSubida.ListarIdentidadesUploadAutorizadasAsync(codEndsSoportados, soloAsunto);
             }
             if (soloAsunto is > 0)
                 log.Info($"Alcance: solo la cola del asunto {soloAsunto.Value}.");
@@ -431,7 +431,7 @@ internal class Program
             // a session.
             if (tandasAuth.Count == 0)
             {
-                var autorizados0 = await cola2.LeerAutorizadosAsync(max, soportados2, null, soloAsunto);
+                var autorizados0 = await colaSubida.LeerAutorizadosAsync(max, codEndsSoportados, null, soloAsunto);
                 if (autorizados0.Count == 0)
                 {
                     // --solo-nde100 no depende de la cola: basta una identidad para abrir sesión.
@@ -524,7 +524,7 @@ internal class Program
             bool headlessEfectivo = headless && !uiVisible;
             try
             {
-                await InicializarConReinstallAsync(web, headlessEfectivo, authId > 0 ? authId : (int?)null, log);
+                await InicializarConReinstallAsync(web, headlessEfectivo, authId > 0 ? authId : null, log);
                 // Headless cannot answer MFA, so only a live session is accepted. Otherwise the
                 // rows are left in the queue and counted as omitted, not as errors.
                 if (headlessEfectivo)
@@ -644,7 +644,7 @@ internal class Program
                     break;
                 }
 
-                var proc = new Procesador(log, cola2, web, dryRun: dryRun);
+                var proc = new Procesador(log, colaSubida, web, dryRun: dryRun);
                 if (sobrescribir)
                 {
                     // En modo sobrescritura se procesa el lote autorizado tal cual, sin tandas.
@@ -780,7 +780,7 @@ internal class Program
     internal static string PlaywrightBrowsersPath()
     {
         return Environment.GetEnvironmentVariable("PLAYWRIGHT_BROWSERS_PATH")
-            ?? Path.Combine("C:\\Solvirel_dodom\\lornerel_robot", "ms-playwright");
+            ?? Path.Combine(RobotConfig.DirRaiz, "ms-playwright");
     }
 
     /// <summary>
@@ -808,7 +808,7 @@ internal class Program
         if (!string.IsNullOrWhiteSpace(Environment.GetEnvironmentVariable("PLAYWRIGHT_BROWSERS_PATH")))
             return;
 
-        string rutaEstable = Path.Combine("C:\\Solvirel_dodom\\lornerel_robot", "ms-playwright");
+        string rutaEstable = Path.Combine(RobotConfig.DirRaiz, "ms-playwright");
         string localAppData = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
             "ms-playwright");
