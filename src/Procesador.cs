@@ -6,8 +6,8 @@ using System.Threading.Tasks;
 namespace GarteTo
 {
     /// <summary>
-    /// Orquesta el camino crítico del item: reclamar → abrir la fila en LorneRel → (Opción B si
-    /// la celda está bloqueada) → rellenar → Save → verificar. Devuelve el item a la cola en
+    /// Orquesta el camino crítico del item: reclamar → abrir la fila en LorneRel → (preparación del
+    /// batch si la celda está bloqueada) → rellenar → Save → verificar. Devuelve el item a la cola en
     /// SUBIDO/ERROR con el detalle y la ruta de la captura como evidencia.
     /// </summary>
     public sealed class Procesador
@@ -412,9 +412,9 @@ namespace GarteTo
                     await _web.IrAPaginaProgressAsync(tab, pagina);
                     await _web.EsperarGridEstableAsync();
 
-                    var fila1 = await _web.LeerFilasPaginaAsync(tab);
+                    var filas = await _web.LeerFilasPaginaAsync(tab);
                     var objetivos = new List<(LorneRelWeb.FilaGrid Fila, ColaItem Item)>();
-                    foreach (var fila in fila1)
+                    foreach (var fila in filas)
                     {
                         // Filtering by weld is only a first pass. FilaCoincide below must also
                         // match the section and union, so a weld number that repeats on another
@@ -700,12 +700,12 @@ namespace GarteTo
             {
                 // The flag from ProduccionUnionAsync chooses between two wordings of the likely
                 // cause. It does not change the ERROR outcome.
-                var (produccionY, etiqueta) = await _cola.ProduccionUnionAsync(item.IdUnion);
-                return produccionY
-                    ? "unión posiblemente SIN PRODUCCIÓN EN LORNEREL (" + etiqueta + "): subir el " +
+                var (producida, descripcion) = await _cola.ProduccionUnionAsync(item.IdUnion);
+                return producida
+                    ? "unión posiblemente SIN PRODUCCIÓN EN LORNEREL (" + descripcion + "): subir el " +
                       "fichero de producción a LorneRel primero; si ya está subida, posible re-weld " +
                       "no registrada por el cliente"
-                    : "causa probable: unión SIN PRODUCCIÓN en NewDodo (" + etiqueta + "); LorneRel " +
+                    : "causa probable: unión SIN PRODUCCIÓN en NewDodo (" + descripcion + "); LorneRel " +
                       "no admite ENDs sin producción: registrar producción y subir el fichero antes de reintentar";
             }
             catch (Exception ex)
@@ -874,10 +874,9 @@ namespace GarteTo
 
                     // The "before" capture is taken only after every check has passed, so it shows
                     // exactly the value that is about to be replaced.
-                    string? antes = await _web.CapturarAsync($"sobre{so.IdSobre}_antes");
-                    capturaAntes = antes;
+                    capturaAntes = await _web.CapturarAsync($"sobre{so.IdSobre}_antes");
                     _log.Info($"{etiqueta}: la web tiene lo autorizado; se sustituye por «{item.CodInforme.Trim()}» " +
-                        $"({LorneRelWeb.FormatearFecha(item.FechaInforme!.Value)}). Captura previa: {antes}");
+                        $"({LorneRelWeb.FormatearFecha(item.FechaInforme!.Value)}). Captura previa: {capturaAntes}");
 
                     await _web.SobrescribirFilaAsync(
                         tab, controlFila, item.CodInforme.Trim(), item.FechaInforme!.Value);
@@ -887,7 +886,7 @@ namespace GarteTo
                     if (_dryRun)
                     {
                         Omitidos++;
-                        _log.Info($"{etiqueta}: [dry-run] fila reescrita SIN guardar. Captura: {antes}");
+                        _log.Info($"{etiqueta}: [dry-run] fila reescrita SIN guardar. Captura: {capturaAntes}");
                         return;
                     }
 
@@ -895,7 +894,7 @@ namespace GarteTo
                     if (!guardado.Ok)
                     {
                         await CerrarSobrescrituraAsync(so, false, "RECHAZADA",
-                            "sin confirmación de guardado: " + guardado.Mensaje, antes, guardado.RutaCaptura);
+                            "sin confirmación de guardado: " + guardado.Mensaje, capturaAntes, guardado.RutaCaptura);
                         return;
                     }
 
@@ -911,14 +910,14 @@ namespace GarteTo
                     {
                         await CerrarSobrescrituraAsync(so, false, "RECHAZADA",
                             $"guardado sin efecto: tras el Save la web sigue mostrando rep='{repFinal}'",
-                            antes, despues);
+                            capturaAntes, despues);
                         return;
                     }
 
                     await CerrarSobrescrituraAsync(so, true, "HECHA",
                         $"sobrescrito OK: '{so.RepEsperado}' → '{item.CodInforme.Trim()}' " +
                         $"({guardado.Mensaje})",
-                        antes, despues);
+                        capturaAntes, despues);
                 }
                 catch (Exception ex)
                 {
@@ -926,9 +925,8 @@ namespace GarteTo
                     string textoEx = "excepción del robot: " + ex.Message;
                     // capturaAntes is null if the exception happened before the "before" capture,
                     // so the record keeps whatever evidence exists.
-                    string? capturaEx = capturaAntes;
                     string? rutaEx = await _web.CapturarAsync($"sobre{so.IdSobre}_excepcion");
-                    await CerrarSobrescrituraAsync(so, false, "RECHAZADA", textoEx, capturaEx, rutaEx);
+                    await CerrarSobrescrituraAsync(so, false, "RECHAZADA", textoEx, capturaAntes, rutaEx);
                 }
             }
             finally
