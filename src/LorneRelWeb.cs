@@ -1633,12 +1633,12 @@ public sealed class LorneRelWeb : IAsyncDisposable
             {
                 paginas++;
                 // Each page gets a fresh count, since Save and Next replace the grid.
-                var sel = await checks.CountAsync();
-                if (sel == 0)
+                var checksPagina = await checks.CountAsync();
+                if (checksPagina == 0)
                     break;
 
                 int marcadasPagina = 0;
-                for (int i = 0; i < sel; i++)
+                for (int i = 0; i < checksPagina; i++)
                 {
                     var chk = checks.Nth(i);
                     try
@@ -1718,13 +1718,13 @@ public sealed class LorneRelWeb : IAsyncDisposable
                     break;
             }
 
-            var fin = await CapturarAsync("nde100_masivo_fin");
+            var capturaFin = await CapturarAsync("nde100_masivo_fin");
             var msgFinal = $"NDE100 masivo: categoría=All, páginas={paginas}, " +
                            $"marcadas={totalMarcadas}, omitidas_azul={totalAzul}, disabled={totalDisabled}, " +
                            $"ya_marcadas={totalYaMarcadas}" +
                            (dryRun ? " [dry-run sin Save]" : $", saves_ok={savesOk}, saves_ko={savesKo}");
             // Success only means no save went unconfirmed; a dry run is always true.
-            return new ResultadoOperacion(savesKo == 0, msgFinal, fin);
+            return new ResultadoOperacion(savesKo == 0, msgFinal, capturaFin);
         }
         catch (Exception e)
         {
@@ -1746,9 +1746,6 @@ public sealed class LorneRelWeb : IAsyncDisposable
         await txtIso.FillAsync("");
         await txtIso.EvaluateAsync("el => { el.value = ''; el.dispatchEvent(new Event('change', { bubbles: true })); }");
     }
-
-    /// <summary>Sanea un nombre de captura (ver <see cref="Sanear"/>).</summary>
-    private static string SanearCaptura(string s) => Sanear(s);
 
     private async Task<ILocator?> LocalizarBotonSearchNde100Async()
     {
@@ -2229,7 +2226,7 @@ public sealed class LorneRelWeb : IAsyncDisposable
     /// whatever the machine's locale is.
     /// </summary>
     public static string FormatearFecha(DateTime fecha) =>
-        fecha.ToString("dd-MMM-yyyy", System.Globalization.CultureInfo.InvariantCulture);
+        fecha.ToString("dd-MMM-yyyy", CultureInfo.InvariantCulture);
 
     /// <summary>
     /// Espera a que el campo «Rep» de la fila esté habilitado para escritura.
@@ -2421,22 +2418,21 @@ public sealed class LorneRelWeb : IAsyncDisposable
             }
             if (await filasMatriz.CountAsync() == 0)
             {
-                var cap0 = await CapturarAsync($"cola{item.IdCola}_batch_matriz_no_abierta");
+                var capt = await CapturarAsync($"cola{item.IdCola}_batch_matriz_no_abierta");
                 return new ResultadoOperacion(false,
-                    "no se abrió la matriz de batches tras clicar el ISO en Batch Status", cap0);
+                    "no se abrió la matriz de batches tras clicar el ISO en Batch Status", capt);
             }
             _log.Info($"cola{item.IdCola}: matriz de batches abierta ({await filasMatriz.CountAsync()} filas).");
         }
 
         // Localizar la fila de la weld en la matriz del ISO — gdvBatchStatus_ctlNNN_lblWeldNo.
-        var weldLabels = filasMatriz;
-        int n = await weldLabels.CountAsync();
+        int n = await filasMatriz.CountAsync();
         string? ctl = null;
         for (int i = 0; i < n; i++)
         {
-            var weldTxt = (await weldLabels.Nth(i).InnerTextAsync()).Trim();
+            var weldTxt = (await filasMatriz.Nth(i).InnerTextAsync()).Trim();
             if (!string.Equals(weldTxt, item.CodUnion, StringComparison.OrdinalIgnoreCase)) continue;
-            var idLabel = await weldLabels.Nth(i).GetAttributeAsync("id") ?? "";
+            var idLabel = await filasMatriz.Nth(i).GetAttributeAsync("id") ?? "";
             var candidatoCtl = ExtraerCtl(idLabel);
             if (candidatoCtl is null) continue;
             // The spool is checked only when the item has one; otherwise the first row with the
@@ -2448,33 +2444,33 @@ public sealed class LorneRelWeb : IAsyncDisposable
         }
         if (ctl is null)
         {
-            var captW = await CapturarAsync($"cola{item.IdCola}_batch_weld_no_encontrada");
+            var capt = await CapturarAsync($"cola{item.IdCola}_batch_weld_no_encontrada");
             return new ResultadoOperacion(false,
-                "weld no encontrada en la MATRIZ de Batch Status (posible re-weld no registrada por el cliente)", captW);
+                "weld no encontrada en la MATRIZ de Batch Status (posible re-weld no registrada por el cliente)", capt);
         }
 
         // Celda batch del END (RT en gdvBatchStatus_ctlNNN_lnkRT, etc.).
         var ancla = Page.Locator("#ctl00_cphBody_gdvBatchStatus_" + ctl + "_lnk" + tab);
         if (await ancla.CountAsync() == 0)
         {
-            var c = "la fila no tiene celda de batch para " + tab;
-            var captA = await CapturarAsync($"cola{item.IdCola}_batch_sin_celda");
-            return new ResultadoOperacion(false, c, captA);
+            var msg = "la fila no tiene celda de batch para " + tab;
+            var capt = await CapturarAsync($"cola{item.IdCola}_batch_sin_celda");
+            return new ResultadoOperacion(false, msg, capt);
         }
         // Celda vacía: LorneRel no ha generado batch para esta weld; se aborta antes del click.
         var batchEnCelda = (await ancla.InnerTextAsync()).Trim();
         if (batchEnCelda.Length == 0)
         {
-            var c = "la celda " + tab + " de la matriz no tiene nº de batch (LorneRel no ha generado batch para esta weld)";
-            var captC = await CapturarAsync($"cola{item.IdCola}_batch_celda_vacia");
-            return new ResultadoOperacion(false, c, captC);
+            var msg = "la celda " + tab + " de la matriz no tiene nº de batch (LorneRel no ha generado batch para esta weld)";
+            var capt = await CapturarAsync($"cola{item.IdCola}_batch_celda_vacia");
+            return new ResultadoOperacion(false, msg, capt);
         }
         // El batch de la celda debe ser el de la cola.
         if (!string.Equals(batchEnCelda, item.CodBatch.Trim(), StringComparison.OrdinalIgnoreCase))
         {
-            var c = $"batch de la celda ({batchEnCelda}) no coincide con cod_batch de la cola ({item.CodBatch})";
-            var captB = await CapturarAsync($"cola{item.IdCola}_batch_no_coincide");
-            return new ResultadoOperacion(false, c, captB);
+            var msg = $"batch de la celda ({batchEnCelda}) no coincide con cod_batch de la cola ({item.CodBatch})";
+            var capt = await CapturarAsync($"cola{item.IdCola}_batch_no_coincide");
+            return new ResultadoOperacion(false, msg, capt);
         }
         // The colour is read before clicking, because opening the batch panel re-renders the
         // matrix.
@@ -2517,8 +2513,8 @@ public sealed class LorneRelWeb : IAsyncDisposable
         }
         if (ctlSug is null)
         {
-            var cap2 = await CapturarAsync($"cola{item.IdCola}_batch_sin_sugerencia");
-            return new ResultadoOperacion(false, "la weld no aparece en el panel PSMS Suggestion del batch", cap2);
+            var capt = await CapturarAsync($"cola{item.IdCola}_batch_sin_sugerencia");
+            return new ResultadoOperacion(false, "la weld no aparece en el panel PSMS Suggestion del batch", capt);
         }
         // Idempotencia: si el checkbox ya estaba marcado no hay nada que hacer y no se pulsa Save.
         var chk = Page.Locator("#ctl00_cphBody_cusGrdvWeldsInBatchFabricationPreparationNDE_" + ctlSug + "_chkSelected");
@@ -2526,15 +2522,15 @@ public sealed class LorneRelWeb : IAsyncDisposable
         // the cell is green or orange.
         if (await chk.IsCheckedAsync())
         {
-            var captY = await CapturarAsync($"cola{item.IdCola}_batch_ya_seleccionada");
-            return new ResultadoOperacion(true, "la weld ya estaba seleccionada en el batch", captY);
+            var capt = await CapturarAsync($"cola{item.IdCola}_batch_ya_seleccionada");
+            return new ResultadoOperacion(true, "la weld ya estaba seleccionada en el batch", capt);
         }
         // Celda verde = batch completo: no admite más welds.
         if (colorCelda == ColorCeldaBatch.Verde)
         {
-            var cv = await CapturarAsync($"cola{item.IdCola}_batch_celda_verde");
+            var capt = await CapturarAsync($"cola{item.IdCola}_batch_celda_verde");
             return new ResultadoOperacion(false,
-                "celda batch verde (completo): no se puede seleccionar la unión (checkbox Sel deshabilitado)", cv);
+                "celda batch verde (completo): no se puede seleccionar la unión (checkbox Sel deshabilitado)", capt);
         }
         // Naranja = cupo lleno: se deselecciona otra fila marcada para liberar hueco.
         if (colorCelda == ColorCeldaBatch.Naranja)
@@ -2550,8 +2546,8 @@ public sealed class LorneRelWeb : IAsyncDisposable
         }
         if (!await chk.IsEnabledAsync())
         {
-            var captE = await CapturarAsync($"cola{item.IdCola}_batch_chk_deshabilitado");
-            return new ResultadoOperacion(false, "checkbox Sel deshabilitado (batch cerrado o weld no elegible)", captE);
+            var capt = await CapturarAsync($"cola{item.IdCola}_batch_chk_deshabilitado");
+            return new ResultadoOperacion(false, "checkbox Sel deshabilitado (batch cerrado o weld no elegible)", capt);
         }
         await chk.CheckAsync();
 
@@ -2751,11 +2747,11 @@ public sealed class LorneRelWeb : IAsyncDisposable
     {
         try
         {
-            var dir = System.IO.Path.Combine(RobotConfig.DirCapturas, DateTime.Now.ToString("yyyyMMdd"));
-            System.IO.Directory.CreateDirectory(dir);
+            var dir = Path.Combine(RobotConfig.DirCapturas, DateTime.Now.ToString("yyyyMMdd"));
+            Directory.CreateDirectory(dir);
             // Screenshots go into one folder per day, named with the time, so two captures with
             // the same name in the same second overwrite each other.
-            var ruta = System.IO.Path.Combine(dir, $"{DateTime.Now:HHmmss}_{Sanear(nombre)}.png");
+            var ruta = Path.Combine(dir, $"{DateTime.Now:HHmmss}_{Sanear(nombre)}.png");
             await Page.ScreenshotAsync(new PageScreenshotOptions { Path = ruta, FullPage = true });
             return ruta;
         }
