@@ -5,7 +5,7 @@ namespace GarteTo;
 /// <summary>
 /// Prueba OFFLINE OBLIGATORIA de los selectores (sin acceso a LorneRel): abre los DOMs reales
 /// capturados y verifica que cada selector que usa la escritura de progreso existe.
-/// Ejecutar con `--smoke-offline` tras cualquier cambio de fixture o de selectores.
+/// Ejecutar con `--smoke` tras cualquier cambio de fixture o de selectores.
 ///
 /// El fixture de «Progress» es la página 12 ("Examination Progress"), la página real del
 /// smoke.html original: es la página que selectores.py usa. La página 09 ("Contract Progress")
@@ -72,7 +72,7 @@ public static class SmokeOffline
             });
             // Distinct avoids checking the same tab twice when several EndATab entries map to one
             // tab.
-            foreach (var tab in System.Linq.Enumerable.Distinct(RobotConfig.EndATab.Values))
+            foreach (var tab in RobotConfig.EndATab.Values.Distinct())
                 await Prueba($"Progress: pestaña {tab} con panel + gdv{tab}Progress + gdv{tab}ProgressInfo", async () =>
                 {
                     var basePanel = $"ctl00_cphBody_tabProgress_tpn{tab}Progress";

@@ -6,7 +6,7 @@ using MySqlConnector;
 
 namespace GarteTo;
 
-/// <summary>Slots de Fase 4 leídos de la cola de sobrescritura (autorizados y no caducados),
+/// <summary>Slots leídos de la cola de sobrescritura (autorizados y no caducados),
 /// en el orden de ejecución detectado: isométrico → end → tramo → unión.</summary>
 public sealed class SobrescrituraCola
 {
@@ -117,7 +117,7 @@ WHERE id_cola=@id AND estado='SOBRESCRIBIR' AND f_eliminar IS NULL";
         return await cmd.ExecuteNonQueryAsync() == 1;
     }
 
-    /// <summary>Cierre de un slot de sobrescritura: estado final, resultado y capturas en el registro de Fase 4.</summary>
+    /// <summary>Cierre de un slot de sobrescritura: estado final, resultado y capturas en el registro de la sobrescritura.</summary>
     public async Task CerrarAsync(int idSobre, string estadoFinal, string resultado, string? capturaAntes, string? capturaDespues)
     {
         // The estado='AUTORIZADA' guard makes the close apply once: a slot already closed or

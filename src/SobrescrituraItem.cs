@@ -1,7 +1,7 @@
 namespace GarteTo
 {
     /// <summary>
-    /// Item planificado para sobre-escritura (Paso B).
+    /// Item planificado para sobre-escritura.
     /// Encapsula coordenadas y parámetros del ingreso originalmente autorizado.
     /// </summary>
     public sealed record SobrescrituraItem(
