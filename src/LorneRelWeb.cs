@@ -728,19 +728,19 @@ public sealed class LorneRelWeb : IAsyncDisposable
                 // Sólo el item del menú Fabrication; se excluye el href "#" de la cabecera.
                 var itemMenu = fabrication.Locator("xpath=ancestor::li[1]");
                 // Fuera del item, la opción correcta no puede llevar «key=Erection» (submenú hermano).
-                var fabricationMenuFragment = itemMenu.Locator($"a[href*='{urlFragmentDestino}']:not([href$='#'])").First;
-                if (await fabricationMenuFragment.CountAsync() == 0)
-                    fabricationMenuFragment = Page.Locator($"a[href*='{urlFragmentDestino}']:not([href$='#']):not([href*='key=Erection'])").First;
+                var enlace = itemMenu.Locator($"a[href*='{urlFragmentDestino}']:not([href$='#'])").First;
+                if (await enlace.CountAsync() == 0)
+                    enlace = Page.Locator($"a[href*='{urlFragmentDestino}']:not([href$='#']):not([href*='key=Erection'])").First;
                 bool clicOk = false;
                 try
                 {
-                    await fabricationMenuFragment.ClickAsync(new LocatorClickOptions { Timeout = 2500 });
+                    await enlace.ClickAsync(new LocatorClickOptions { Timeout = 2500 });
                     clicOk = true;
                 }
                 catch (Exception)
                 {
                     // Si el menú no se despliega, el href del <a> suele estar en el DOM: se navega directo.
-                    var hrefTarget = await fabricationMenuFragment.GetAttributeAsync("href",
+                    var hrefTarget = await enlace.GetAttributeAsync("href",
                         new LocatorGetAttributeOptions { Timeout = 3000 });
                     if (!string.IsNullOrWhiteSpace(hrefTarget) && !hrefTarget.EndsWith("#", StringComparison.Ordinal))
                     {

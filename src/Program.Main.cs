@@ -74,7 +74,7 @@ internal class Program
             }
             // The install command can return 0 while the folder still has no usable chrome.exe, so
             // presence is checked as well. This case exits with 2.
-            if (!BrowsersOkEn())
+            if (!BrowsersOk())
             {
                 Console.WriteLine(
                     $"AVISO CRÍTICO: install exit 0 pero chrome.exe NO está en {destino}." + Environment.NewLine +
@@ -102,7 +102,7 @@ internal class Program
         log.Info($"GarteTo · log: {log.RutaFichero}");
         log.Info($"Versión local: {RobotUpdater.LeerVersionLocal()}");
         log.Info($"BD cola: {RobotConfig.EtiquetaEntornoBd} · host {RobotConfig.DbHost}");
-        log.Info($"Playwright browsers: {PlaywrightBrowsersPath()}{(BrowsersOkEn() ? " (chrome.exe OK)" : " (chrome.exe AUSENTE)")}");
+        log.Info($"Playwright browsers: {PlaywrightBrowsersPath()}{(BrowsersOk() ? " (chrome.exe OK)" : " (chrome.exe AUSENTE)")}");
         if (uiVisible) log.Info("UI visible (demo): Chromium no headless (--visible / LORNEREL_UI_VISIBLE)");
         ArranqueEstado.Escribir("running", 0, "Robot arrancado", log.RutaFichero);
 
@@ -830,7 +830,7 @@ internal class Program
         Environment.SetEnvironmentVariable("PLAYWRIGHT_BROWSERS_PATH", rutaEstable);
     }
 
-    internal static bool BrowsersOkEn()
+    internal static bool BrowsersOk()
     {
         string dir = PlaywrightBrowsersPath();
         return BrowsersPathOk(dir);
@@ -939,13 +939,13 @@ internal class Program
     internal static bool TryAutoInstallBrowsers(RobotLogger log, bool forzarInstall = false)
     {
         // Forcing skips the presence check, so an install runs even if chrome.exe looks fine.
-        if (!forzarInstall && BrowsersOkEn())
+        if (!forzarInstall && BrowsersOk())
             return true;
         if (SkipBrowserAutoInstall())
         {
             log.Aviso("LORNEREL_SKIP_BROWSER_INSTALL=1: no se auto-instala Chromium.");
             // With the skip variable set, the result is only whether Chromium is already present.
-            return BrowsersOkEn();
+            return BrowsersOk();
         }
 
         string destino = PlaywrightBrowsersPath();
@@ -967,7 +967,7 @@ internal class Program
             log.Error($"Auto-install Chromium falló (exit {exit}). ¿Red/proxy/firewall?");
             return false;
         }
-        if (!BrowsersOkEn())
+        if (!BrowsersOk())
         {
             log.Error($"Auto-install exit 0 pero chrome.exe sigue ausente bajo {PlaywrightBrowsersPath()}.");
             return false;
